@@ -1,0 +1,55 @@
+using System;
+
+namespace LanneRex
+{
+    public partial class FiltriContrattiPopupPage
+	{
+        private readonly FiltriViewModel _viewModel;
+        public Action<GenericFilter> OnClose;
+
+        public FiltriContrattiPopupPage()
+        {
+            InitializeComponent();
+
+            _viewModel = new FiltriViewModel(this);
+            // The view model's result is cast to GenericFilter before the page's OnClose callback
+            // is raised.
+            _viewModel.OnClose += result =>
+            {
+                OnClose?.Invoke((GenericFilter)result);
+            };
+        }
+
+        #region Eventi
+        private void Indirizzi_SelectedIndexChanged(object sender, EventArgs e)
+        {
+            // SelectedIndex is -1 when nothing is chosen or the list is cleared, and indexing with
+            // it would throw; the handler assumes a valid selection.
+            _viewModel.SelectedIndirizzo = (GenericPickerObject)IndirizziPicker.ItemsSource[IndirizziPicker.SelectedIndex];
+        }
+
+        private void Indirizzi_Tapped(object sender, EventArgs e)
+        {
+            // The picker is hidden, so tapping the frame opens it by focusing; posting to the main
+            // thread lets the tap finish first.
+            Xamarin.Forms.Device.BeginInvokeOnMainThread(() =>
+            {
+                this.IndirizziPicker.Focus();
+            });
+        }
+
+        private void Forniture_SelectedIndexChanged(object sender, EventArgs e)
+        {
+            _viewModel.SelectedFornitura = (GenericPickerObject)ForniturePicker.ItemsSource[ForniturePicker.SelectedIndex];
+        }
+
+        private void Forniture_Tapped(object sender, EventArgs e)
+        {
+            Xamarin.Forms.Device.BeginInvokeOnMainThread(() =>
+            {
+                this.ForniturePicker.Focus();
+            });
+        }
+        #endregion
+    }
+}

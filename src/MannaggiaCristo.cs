@@ -1,0 +1,12 @@
+using System.Collections.Generic;
+
+namespace LanneRex
+{
+    /// <summary>
+    /// Wrapper holding the notification list, initialised empty.
+    /// </summary>
+    public class MannaggiaCristo
+    {
+        public IList<Notifica> ListaNotifiche { get; set; } = new List<Notifica>();
+    }
+}
