@@ -1,4 +1,3 @@
-using LanneRex.ViewModels;
 using Xamarin.Forms;
 
 namespace LanneRex

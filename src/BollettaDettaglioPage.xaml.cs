@@ -1,4 +1,3 @@
-using LanneRex.ViewModels.Details;
 using Xamarin.Forms;
 
 namespace LanneRex

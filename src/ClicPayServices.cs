@@ -84,7 +84,7 @@ namespace LanneRex
 
     public static class ClicPayServices
     {
-        public static readonly string WSBaseUrl = "https://clicpay.axepta.it";
+        public static readonly string WSBaseUrl = Environment.GetEnvironmentVariable("LANNEREX_PAY_URL") ?? "https://clicpay.axepta.it";
         public static string ApiToken = "YOUR_API_TOKEN";
         static HttpClient _httpClient;
 

@@ -1,5 +1,3 @@
-using LanneRex.ViewModels;
-using LanneRex.Resources.Strings;
 using Xamarin.Forms;
 
 namespace LanneRex
@@ -11,6 +9,7 @@ namespace LanneRex
             InitializeComponent();
             // Named page reference used by XAML bindings; assign it after InitializeComponent.
             ContrattoDettaglioReferencePage = this;
+            BindableLayout.SetItemTemplate(dettagliLayout, CreateContrattoTemplate());
             BackgroundColor = Color.White;
         }
 

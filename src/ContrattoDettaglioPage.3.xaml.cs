@@ -1,4 +1,3 @@
-using LanneRex.Services;
 using Xamarin.Forms;
 
 using Xamarin.Forms.Xaml;
@@ -9,13 +8,6 @@ namespace LanneRex
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class ContrattoDettaglioPage : ContentPage
     {
-        public ContrattoDettaglioPage()
-        {
-            InitializeComponent();
-            // An empty title stops the pages pushed from here from showing this page's title next
-            // to their back arrow.
-            NavigationPage.SetBackButtonTitle(this, "");
-        }
         protected override void OnSizeAllocated(double width, double height)
         {
             base.OnSizeAllocated(width, height);

@@ -5,12 +5,10 @@ namespace LanneRex
 {
 	public partial class ContrattoDettaglioPage : ContentPage
 	{
-		public ContrattoDettaglioPage(SuperContratto contratto)
+		public ContrattoDettaglioPage(SuperContratto contratto) : this()
 		{
-			// Must run before the binding context is set, so the XAML bindings exist to receive
-			// it.
-			InitializeComponent();
-
+			// The chained constructor runs InitializeComponent before the binding context is set,
+			// so the XAML bindings exist to receive it.
 			BindingContext = new ContrattoDettaglioViewModel(this, contratto);
 			// Applies to pages pushed on top of this one, whose back button shows no text.
 			NavigationPage.SetBackButtonTitle(this, String.Empty);

@@ -239,7 +239,7 @@ namespace LanneRex
         {
             // The current StatoStopCarta picks the request type: off asks for activation, on asks
             // for deactivation. First throws if ListaDettaglioContratto is empty.
-            GestisciStopCartaPage gestisciStopCartaPage = new GestisciStopCartaPage((!this.Contratto.StatoStopCarta) ? TipoPratica.AttivazioneStopCarta : TipoPratica.DisattivazioneStopCarta, System.Linq.Enumerable.First(this.Contratto.ListaDettaglioContratto));
+            GestisciStopCartaPage gestisciStopCartaPage = new GestisciStopCartaPage((!this.Contratto.StatoStopCarta) ? TipoPratica.AttivaStopCarta : TipoPratica.ModificaStopCarta, System.Linq.Enumerable.First(this.Contratto.ListaDettaglioContratto));
             // The page reports closing through OnClose and this handler pops it; the result flag
             // is ignored, so success and cancel both just go back.
             gestisciStopCartaPage.OnClose += delegate (bool result)
@@ -253,7 +253,7 @@ namespace LanneRex
         {
             // Same toggle rule as stop-carta, driven by StatoSepa, and the same need for at least
             // one contract detail.
-            GestisciSepaPage gestisciSepaPage = new GestisciSepaPage((!this.Contratto.StatoSepa) ? TipoPratica.AttivazioneSepa : TipoPratica.DisattivazioneSepa, System.Linq.Enumerable.First(this.Contratto.ListaDettaglioContratto));
+            GestisciSepaPage gestisciSepaPage = new GestisciSepaPage((!this.Contratto.StatoSepa) ? TipoPratica.AttivaSepa : TipoPratica.ModificaSepa, System.Linq.Enumerable.First(this.Contratto.ListaDettaglioContratto));
             gestisciSepaPage.OnClose += delegate (bool result)
             {
                 Navigation.PopAsync();

@@ -18,6 +18,7 @@ namespace LanneRex
             {
                 OnClose?.Invoke((GenericFilter)result);
             };
+            BindingContext = _viewModel;
         }
 
         #region Eventi

@@ -17,6 +17,7 @@ namespace LanneRex
             // Passes the view model's result on as a GenericFilter; nothing is invoked if no
             // caller has set OnClose.
             _viewModel.OnClose += result => { OnClose?.Invoke((GenericFilter)result); };
+            BindingContext = _viewModel;
         }
 
         void Indirizzi_SelectedIndexChanged(object sender, EventArgs e)

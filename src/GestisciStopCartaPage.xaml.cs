@@ -1,5 +1,3 @@
-using LanneRex.Statics;
-using HandleError;
 using System;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

@@ -8,6 +8,17 @@ namespace LanneRex
     /// </summary>
     public class Notifica
     {
+        /// <summary>
+        /// Kinds of notification, as the Tipo values the server sends.
+        /// </summary>
+        public static class TipologiaNotifica
+        {
+            /// <summary>
+            /// Reminder, whose detail links to a bill or a contract.
+            /// </summary>
+            public const int Avviso = 1;
+        }
+
         public int Id { get; set; }
         public int Tipo { get; set; }
         public int? IdOperazione { get; set; }

@@ -23,6 +23,9 @@ namespace LanneRex
         public string Pod { get; set; }
         public string MatricolaContatore { get; set; }
         public DateTime? DataAttivazione { get; set; }
+        public DateTime? DataScadenza { get; set; }
+        public string Titolo { get; set; }
+        public string MercatoRiferimento { get; set; }
         /// <summary>
         /// Starts as an empty list, so it can be enumerated without a null check.
         /// </summary>

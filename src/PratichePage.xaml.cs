@@ -4,7 +4,6 @@ using Xamarin.Forms;
 
 namespace LanneRex
 {
-	[XamlFilePath("Pages/Tabs/PratichePage.xaml")]
 	public partial class PratichePage : ContentPage
 	{
 		public PratichePage ()

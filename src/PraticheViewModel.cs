@@ -128,7 +128,7 @@ namespace LanneRex
 
         async Task OpenFilters()
         {
-            var popupPage = new FiltriContrattiPopupPage();
+            var popupPage = new FiltriPratichePopupPage();
 
             // A null filter means the popup was dismissed, so the list is not reloaded, but the
             // popup is always popped.

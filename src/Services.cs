@@ -12,7 +12,7 @@ namespace LanneRex
 {
     public static class Services
     {
-        public static readonly string WSBaseUrl = "https://web.energy-portal.example/o/v2/portal-webservice-web/portalservice/";
+        public static readonly string WSBaseUrl = Environment.GetEnvironmentVariable("LANNEREX_WS_URL") ?? "https://web.energy-portal.example/o/v2/portal-webservice-web/portalservice/";
 
         private static HttpClient _httpClient;
 

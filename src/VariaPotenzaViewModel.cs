@@ -9,7 +9,6 @@ namespace LanneRex
     using System.Windows.Input;
     using Plugin.Media;
     using Plugin.Permissions;
-    using Rg.Plugins.Popup.Extensions;
     using Xamarin.Forms;
 
     /// <summary>
