@@ -257,7 +257,7 @@ namespace LanneRex.Phone
             }
             Ui.Invoke(() =>
             {
-                _notices.Clear();
+                lock (_notices) _notices.Clear();
                 Execute(verb, rest);
                 Reconcile();
             });
@@ -441,7 +441,7 @@ namespace LanneRex.Phone
                 return;
             }
             if (App?.MainPage == null || !App.MainPage.SendBackButtonPressed())
-                _notices.Add("back: nothing to go back to");
+                lock (_notices) _notices.Add("back: nothing to go back to");
         }
 
         // ---------------------------------------------------------------- page life cycle
@@ -450,7 +450,7 @@ namespace LanneRex.Phone
 
         internal PhoneAlert CurrentAlert => _alerts.FirstOrDefault();
 
-        internal IReadOnlyList<string> Notices => _notices;
+        internal IReadOnlyList<string> Notices { get { lock (_notices) return _notices.ToArray(); } }
 
         /// <summary>A picker the app opened (focused), shown as a dialog over the screen.</summary>
         internal Picker OpenPicker
@@ -599,7 +599,7 @@ namespace LanneRex.Phone
 
         private void OnOpened(string what)
         {
-            _notices.Add($"opened {what}");
+            lock (_notices) _notices.Add($"opened {what}");
             Opened?.Invoke(what);
         }
     }

@@ -52,6 +52,8 @@ namespace LanneRex.Phone
             {
                 if (_ui != null)
                     return;
+                // A phone has a documents folder, where the app saves PDFs and photos.
+                Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.Create);
                 var culture = PhoneCulture();
                 CultureInfo.DefaultThreadCurrentCulture = culture;
                 CultureInfo.DefaultThreadCurrentUICulture = culture;

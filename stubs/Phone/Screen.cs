@@ -70,7 +70,6 @@ namespace LanneRex.Phone
 
             string title = string.IsNullOrEmpty(inner.Title) ? inner.GetType().Name : $"{inner.Title} ({inner.GetType().Name})";
             c.Line($"══ {title}{(inner.IsBusy ? " (busy)" : "")} ══");
-            var overlay = phone.CurrentAlert != null || phone.OpenPicker != null || popup != null;
 
             foreach (var page in chain)
             {
@@ -130,7 +129,6 @@ namespace LanneRex.Phone
             }
 
             Walk(inner, c);
-            _ = overlay;
             return Finish(c, phone);
         }
 
@@ -214,10 +212,10 @@ namespace LanneRex.Phone
                     c.Line($"{(string.IsNullOrEmpty(field.Placeholder) ? "" : field.Placeholder + ": ")}{Shown(field.Text, (field as Entry)?.IsPassword == true)}");
                     break;
                 case Entry entry:
-                    c.Add("entry", $"entry ({entry.Placeholder}): {Shown(entry.Text, entry.IsPassword)}{Disabled(entry)}", entry);
+                    c.Add("entry", $"entry{Named(entry)}: {Shown(entry.Text, entry.IsPassword)}{Disabled(entry)}", entry);
                     break;
                 case Editor editor:
-                    c.Add("editor", $"editor ({editor.Placeholder}): {Shown(editor.Text, false)}{Disabled(editor)}", editor);
+                    c.Add("editor", $"editor{Named(editor)}: {Shown(editor.Text, false)}{Disabled(editor)}", editor);
                     break;
                 case Button button:
                     c.Add("button", $"[ {button.Text} ]{Disabled(button)}", button);
@@ -342,24 +340,33 @@ namespace LanneRex.Phone
 
         private static string Disabled(VisualElement element) => element.IsEnabled ? "" : " (disabled)";
 
-        /// <summary>The text of the label just before the element in its layout, as its caption.</summary>
+        /// <summary>
+        /// A caption for a control: the nearest label before it in its layout, else the one after
+        /// it, looking one layout up when its own has none (a control wrapped in a frame).
+        /// </summary>
         private static string Caption(View view)
         {
-            if (view.Parent is Layout layout)
+            Element current = view;
+            for (int level = 0; level < 3 && current?.Parent != null; level++, current = current.Parent)
             {
+                if (!(current.Parent is Layout layout))
+                    continue;
                 var siblings = ((IElementController)layout).LogicalChildren;
-                int index = siblings.IndexOf(view);
-                for (int i = index - 1; i >= 0; i--)
+                int index = siblings.IndexOf(current);
+                foreach (var i in Enumerable.Range(0, index).Reverse().Concat(Enumerable.Range(index + 1, siblings.Count - index - 1)))
                 {
                     if (siblings[i] is Label label && label.IsVisible)
                     {
                         var text = LabelText(label);
                         if (!string.IsNullOrEmpty(text))
-                            return $" ({text})";
+                            return $" ({(text.Length > 40 ? text.Substring(0, 40) + "…" : text)})";
                     }
                 }
             }
             return "";
         }
+
+        private static string Named(InputView input) =>
+            string.IsNullOrEmpty(input.Placeholder) ? Caption(input) : $" ({input.Placeholder})";
     }
 }

@@ -119,9 +119,8 @@ namespace Xamarin.Essentials
         /// <summary>Runs the action on the phone's UI thread, through Xamarin.Forms.</summary>
         public static void BeginInvokeOnMainThread(Action action) =>
             global::Xamarin.Forms.Device.BeginInvokeOnMainThread(action);
-
-        public static bool IsMainThread => !global::Xamarin.Forms.Device.IsInvokeRequired;
     }
+
 
     public static class Preferences
     {
