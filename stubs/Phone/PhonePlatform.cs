@@ -37,14 +37,6 @@ namespace LanneRex.Phone
         internal static void RaiseUriOpened(Uri uri) => UriOpened?.Invoke(uri);
         internal static void RaiseQuit() => QuitRequested?.Invoke();
 
-        /// <summary>The phone's language: LANNEREX_PHONE_CULTURE, else Italian (it-IT).</summary>
-        private static CultureInfo PhoneCulture()
-        {
-            var name = Environment.GetEnvironmentVariable("LANNEREX_PHONE_CULTURE");
-            try { return new CultureInfo(string.IsNullOrEmpty(name) ? "it-IT" : name); }
-            catch (CultureNotFoundException) { return CultureInfo.InvariantCulture; }
-        }
-
         /// <summary>Sets up Xamarin.Forms for this process, once: later calls do nothing.</summary>
         public static void Init()
         {
@@ -54,7 +46,8 @@ namespace LanneRex.Phone
                     return;
                 // A phone has a documents folder, where the app saves PDFs and photos.
                 Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.Create);
-                var culture = PhoneCulture();
+                // The phone is set to Italian, the app's language.
+                var culture = new CultureInfo("it-IT");
                 CultureInfo.DefaultThreadCurrentCulture = culture;
                 CultureInfo.DefaultThreadCurrentUICulture = culture;
                 _ui = new UiThread();
