@@ -16,7 +16,7 @@ using Xamarin.Forms.Internals;
 
 namespace LanneRex.Phone
 {
-    /// <summary>An alert (DisplayAlert) or an action sheet (DisplayActionSheet, with Options).</summary>
+    /// <summary>An alert (DisplayAlert).</summary>
     public sealed class PhoneAlert
     {
         public string Title { get; internal set; }
@@ -25,10 +25,7 @@ namespace LanneRex.Phone
         public string Accept { get; internal set; }
         /// <summary>The cancel button (the only button of a one-button alert).</summary>
         public string Cancel { get; internal set; }
-        /// <summary>The choices of an action sheet, else null.</summary>
-        public IReadOnlyList<string> Options { get; internal set; }
         internal Action<bool> Answer;
-        internal Action<string> Choose;
         public override string ToString() => $"{Title}: {Message}";
     }
 
@@ -102,7 +99,6 @@ namespace LanneRex.Phone
                     PopupNavigation.Instance.PopAsync(false);
                 PopupNavigation.Instance.StackChanged += OnPopupsChanged;
                 MessagingCenter.Subscribe<Page, AlertArguments>(this, Page.AlertSignalName, OnAlert);
-                MessagingCenter.Subscribe<Page, ActionSheetArguments>(this, Page.ActionSheetSignalName, OnActionSheet);
 
                 App.ScreenHeight = PhonePlatform.ScreenHeight;
                 App = new App();
@@ -129,7 +125,6 @@ namespace LanneRex.Phone
             {
                 PopupNavigation.Instance.StackChanged -= OnPopupsChanged;
                 MessagingCenter.Unsubscribe<Page, AlertArguments>(this, Page.AlertSignalName);
-                MessagingCenter.Unsubscribe<Page, ActionSheetArguments>(this, Page.ActionSheetSignalName);
                 foreach (var page in Enumerable.Reverse(_appeared))
                     page.SendDisappearing();
                 _appeared.Clear();
@@ -274,20 +269,14 @@ namespace LanneRex.Phone
                     case "ok":
                     case "back":
                         _alerts.Remove(alert);
-                        if (alert.Options != null) alert.Choose(alert.Cancel);
-                        else alert.Answer(false);
+                        alert.Answer(false);
                         return;
                     case "yes":
                     case "no":
-                        if (alert.Options != null || alert.Accept == null)
+                        if (alert.Accept == null)
                             throw new PhoneException("this alert has one button: answer ok");
                         _alerts.Remove(alert);
                         alert.Answer(verb == "yes");
-                        return;
-                    case "tap" when alert.Options != null:
-                        var option = FindTarget(rest, out _);
-                        _alerts.Remove(alert);
-                        alert.Choose(option.Text);
                         return;
                     default:
                         throw new PhoneException(alert.Accept != null ? "answer the alert first: yes or no" : "answer the alert first: ok");
@@ -580,20 +569,6 @@ namespace LanneRex.Phone
                 Accept = args.Accept,
                 Cancel = args.Cancel,
                 Answer = args.SetResult,
-            });
-        }
-
-        private void OnActionSheet(Page page, ActionSheetArguments args)
-        {
-            var options = args.Buttons?.Where(b => b != null).ToList() ?? new List<string>();
-            if (args.Destruction != null)
-                options.Insert(0, args.Destruction);
-            _alerts.Add(new PhoneAlert
-            {
-                Title = args.Title,
-                Cancel = args.Cancel,
-                Options = options,
-                Choose = args.SetResult,
             });
         }
 

@@ -17,7 +17,7 @@ namespace LanneRex.Phone
     public sealed class Target
     {
         public int Number { get; internal set; }
-        /// <summary>button, imagebutton, tap, entry, editor, switch, checkbox, picker, date, item, option, tab.</summary>
+        /// <summary>button, imagebutton, tap, entry, editor, switch, checkbox, picker, date, item, tab.</summary>
         public string Kind { get; internal set; }
         public string Text { get; internal set; }
         public Element Element { get; internal set; }
@@ -99,13 +99,7 @@ namespace LanneRex.Phone
                 c.Line("── alert ──");
                 if (!string.IsNullOrEmpty(alert.Title)) c.Line(alert.Title);
                 if (!string.IsNullOrEmpty(alert.Message)) c.Line(alert.Message);
-                if (alert.Options != null)
-                {
-                    foreach (var option in alert.Options)
-                        c.Add("option", option, null);
-                    if (alert.Cancel != null) c.Line($"ok = {alert.Cancel}");
-                }
-                else if (alert.Accept != null)
+                if (alert.Accept != null)
                     c.Line($"yes = {alert.Accept} | no = {alert.Cancel}");
                 else
                     c.Line($"ok = {alert.Cancel}");
