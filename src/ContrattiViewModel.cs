@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using Rg.Plugins.Popup.Services;
@@ -14,6 +16,7 @@ namespace LanneRex
     public class ContrattiViewModel : BaseViewModel
     {
         private bool _showContratti;
+        private IList<string> _indirizzi = new List<string>();
 
         public ICommand OpenFiltersCommand => GetCommand("OpenFiltersCommand");
         public ICommand SelectedItemCommand => GetCommand("SelectedItemCommand");
@@ -57,7 +60,10 @@ namespace LanneRex
                 // The list is hidden during the load and shown again in finally, even on error.
                 ShowContratti = false;
                 var contratti = await Services.GetContrattiAsync(Settings.LastUtenzaSelectedSuggettId, filter?.Indirizzo, filter?.Fornitura, filter?.Stato, filter?.Anno);
-                Contratti.ReplaceRange(contratti);
+                // The addresses the filter popup offers are those of the whole answer.
+                _indirizzi = contratti.Select(x => x.ViaIntestatario).ToList();
+                Contratti.ReplaceRange(contratti.Where(x => (filter?.Fornitura == null || x.IdTipoFornitura.ToString() == filter.Fornitura)
+                    && (filter?.Indirizzo == null || x.ViaIntestatario == filter.Indirizzo)));
             }
             catch (Exception exception)
             {
@@ -71,7 +77,7 @@ namespace LanneRex
         }
         private async Task OpenFilters()
         {
-            var page = new FiltriContrattiPopupPage();
+            var page = new FiltriContrattiPopupPage(_indirizzi);
             // A new page and handler are created on each open, so handlers do not accumulate.
             page.OnClose += async filter =>
             {

@@ -1,4 +1,7 @@
 using System;
+using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.Linq;
 
 namespace LanneRex
 {
@@ -7,7 +10,7 @@ namespace LanneRex
         private readonly FiltriViewModel _viewModel;
         public Action<GenericFilter> OnClose;
 
-        public FiltriContrattiPopupPage()
+        public FiltriContrattiPopupPage(IEnumerable<string> indirizzi)
         {
             InitializeComponent();
 
@@ -18,6 +21,9 @@ namespace LanneRex
             {
                 OnClose?.Invoke((GenericFilter)result);
             };
+            // The addresses of the tab's list, each once, with the address as code and label.
+            _viewModel.Indirizzi.AddRange(indirizzi.Where(x => !string.IsNullOrEmpty(x)).Distinct()
+                .Select(x => new GenericPickerObject { Code = x, Description = x }), NotifyCollectionChangedAction.Add);
             BindingContext = _viewModel;
         }
 

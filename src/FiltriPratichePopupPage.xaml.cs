@@ -1,4 +1,7 @@
 using System;
+using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.Linq;
 using Rg.Plugins.Popup.Animations;
 using Rg.Plugins.Popup.Pages;
 using Xamarin.Forms;
@@ -10,13 +13,16 @@ namespace LanneRex
         private readonly FiltriViewModel _viewModel;
         public Action<GenericFilter> OnClose;
 
-        public FiltriPratichePopupPage()
+        public FiltriPratichePopupPage(IEnumerable<string> indirizzi)
         {
             InitializeComponent();
             _viewModel = new FiltriViewModel(this);
             // Passes the view model's result on as a GenericFilter; nothing is invoked if no
             // caller has set OnClose.
             _viewModel.OnClose += result => { OnClose?.Invoke((GenericFilter)result); };
+            // The addresses of the tab's list, each once, with the address as code and label.
+            _viewModel.Indirizzi.AddRange(indirizzi.Where(x => !string.IsNullOrEmpty(x)).Distinct()
+                .Select(x => new GenericPickerObject { Code = x, Description = x }), NotifyCollectionChangedAction.Add);
             BindingContext = _viewModel;
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
@@ -53,6 +54,7 @@ namespace LanneRex
 
         private bool _hasNotPratiche;
         private bool _showPratiche;
+        private IList<string> _indirizzi = new List<string>();
 
         public PraticheViewModel(Page page) : base(page)
         {
@@ -92,7 +94,9 @@ namespace LanneRex
                 // Scoped to the last selected linked account. A null filter sends no criteria,
                 // which happens on first load and after a new request is created.
                 var pratiche = await Services.GetPraticheAsync(Settings.LastUtenzaSelectedSuggettId, filter?.Indirizzo, filter?.Fornitura, filter?.Stato, filter?.Anno);
-                Pratiche.ReplaceRange(pratiche);
+                _indirizzi = pratiche.Select(x => x.Indirizzo).ToList();
+                Pratiche.ReplaceRange(pratiche.Where(x => (filter?.Fornitura == null || x.IdTipoFornitura.ToString() == filter.Fornitura)
+                    && (filter?.Indirizzo == null || x.Indirizzo == filter.Indirizzo)));
                 HasNotPratiche = !Pratiche.Any();
             }
             catch (Exception exception)
@@ -128,7 +132,7 @@ namespace LanneRex
 
         async Task OpenFilters()
         {
-            var popupPage = new FiltriPratichePopupPage();
+            var popupPage = new FiltriPratichePopupPage(_indirizzi);
 
             // A null filter means the popup was dismissed, so the list is not reloaded, but the
             // popup is always popped.

@@ -50,6 +50,10 @@ namespace LanneRex.Tests
             Vedi(invio);
         }
 
+        /// <summary>Supply and street of each contract the list shows.</summary>
+        private string[] Voci() => Phone.RenderTargets().Targets.Where(t => t.Kind == "item")
+            .Select(t => System.Text.RegularExpressions.Regex.Match(t.Text, @"\b[A-Z][A-Z ]* · [^,]+").Value).ToArray();
+
         private void AttendiChiusuraPopup() =>
             Assert.True(SpinWait.SpinUntil(() => !Phone.Screen.Contains("── popup"), TimeSpan.FromSeconds(15)), $"the popup stayed open:\n{Phone.Screen}");
 
@@ -84,10 +88,21 @@ namespace LanneRex.Tests
             Tocca("image filtri");
             Tocca("APPLICA");
             Assert.Contains("popup FiltriContrattiPopupPage", Phone.Screen);
-            ScegliOpzione("FORNITURA", 3);
+            ScegliOpzione("FORNITURA", 3); // Gas
             Tocca("APPLICA");
             AttendiChiusuraPopup();
-            Vedi("Via Tuscolana 200");
+            Assert.Equal(new[] { "GAS · Via Garibaldi 5" }, Voci());
+
+            // The addresses of the whole list, each once; Via Roma 10 keeps its two contracts.
+            Tocca("image filtri");
+            Phone.Do($"tap {Sotto("INDIRIZZO")}");
+            var picker = Phone.RenderTargets().Targets.Single(t => t.Kind == "picker");
+            Assert.Equal(new[] { "Via Roma 10", "Via Garibaldi 5", "Via Tuscolana 200" },
+                System.Text.RegularExpressions.Regex.Matches(picker.Text, @"\d+: ([^,]+),").Select(m => m.Groups[1].Value));
+            Phone.Do($"pick {picker.Number} 0");
+            Tocca("APPLICA");
+            AttendiChiusuraPopup();
+            Assert.Equal(new[] { "LUCE E GAS · Via Roma 10", "RIFIUTI · Via Roma 10" }, Voci());
 
             Scegli("LUCE E GAS");
             Vedi("NUMERO CONTRATTO");

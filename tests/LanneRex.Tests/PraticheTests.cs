@@ -1,4 +1,7 @@
+using System;
 using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading;
 using Xunit;
 
 namespace LanneRex.Tests
@@ -25,11 +28,19 @@ namespace LanneRex.Tests
             Tocca("filtri");
             Tocca("APPLICA"); // nothing chosen: stays open
             Assert.Contains("FORNITURA", Phone.Screen);
-            var fornitura = Phone.RenderTargets().Targets.Last(t => t.Text.Contains("freccia_giu")).Number;
-            Phone.Do($"tap {fornitura}");
+
+            // The addresses of the whole list, each once (the request without one adds none).
+            Phone.Do($"tap {Phone.RenderTargets().Targets.First(t => t.Text.Contains("freccia_giu")).Number}");
+            Assert.Contains("{0: Via Roma 10, 00184 Roma | 1: Via Garibaldi 5, 00153 Roma | 2: Via Tuscolana 200, 00181 Roma}", Phone.Screen);
+            Phone.Do("pick 1 0");
+            Tocca("APPLICA");
+            VediTicket("TK-2026-000005", "TK-2026-000001");
+
+            Tocca("filtri");
+            Phone.Do($"tap {Phone.RenderTargets().Targets.Last(t => t.Text.Contains("freccia_giu")).Number}");
             Phone.Do("pick 1 3"); // Gas
             Tocca("APPLICA");
-            Vedi("TK-2026-000005");
+            VediTicket("TK-2026-000002");
 
             Scegli("TK-2026-000002");
             Vedi("La bolletta di ottobre riporta consumi stimati troppo alti.");
@@ -44,6 +55,15 @@ namespace LanneRex.Tests
             Assert.Contains("CHIUSA", Phone.Screen);
             Assert.Contains("POSITIVO", Phone.Screen);
             Assert.DoesNotContain("NUMERO CONTRATTO", Phone.Screen);
+        }
+
+        /// <summary>Waits until the list shows just these tickets, in order.</summary>
+        void VediTicket(params string[] ticket)
+        {
+            string[] voci = null;
+            Assert.True(SpinWait.SpinUntil(() => (voci = Phone.RenderTargets().Targets.Where(t => t.Kind == "item")
+                .Select(t => Regex.Match(t.Text, @"TK-\d+-\d+").Value).ToArray()).SequenceEqual(ticket), TimeSpan.FromSeconds(15)),
+                $"the list showed {string.Join(", ", voci)}:\n{Phone.Screen}");
         }
 
         [Fact]
