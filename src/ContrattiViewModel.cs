@@ -62,8 +62,7 @@ namespace LanneRex
                 var contratti = await Services.GetContrattiAsync(Settings.LastUtenzaSelectedSuggettId, filter?.Indirizzo, filter?.Fornitura, filter?.Stato, filter?.Anno);
                 // The addresses the filter popup offers are those of the whole answer.
                 _indirizzi = contratti.Select(x => x.ViaIntestatario).ToList();
-                Contratti.ReplaceRange(contratti.Where(x => (filter?.Fornitura == null || x.IdTipoFornitura.ToString() == filter.Fornitura)
-                    && (filter?.Indirizzo == null || x.ViaIntestatario == filter.Indirizzo)));
+                Contratti.ReplaceRange(contratti.Where(x => filter == null || filter.Accetta(x.IdTipoFornitura, x.ViaIntestatario)));
             }
             catch (Exception exception)
             {

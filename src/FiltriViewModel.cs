@@ -15,6 +15,10 @@ namespace LanneRex
         public string Fornitura { get; set; }
         public string Stato { get; set; }
         public string Anno { get; set; }
+
+        /// <summary>True when the supply type and the address pass the supply and address filters.</summary>
+        public bool Accetta(int idTipoFornitura, string indirizzo) =>
+            (Fornitura == null || idTipoFornitura.ToString() == Fornitura) && (Indirizzo == null || indirizzo == Indirizzo);
     }
 
     /// <summary>

@@ -95,8 +95,7 @@ namespace LanneRex
                 // which happens on first load and after a new request is created.
                 var pratiche = await Services.GetPraticheAsync(Settings.LastUtenzaSelectedSuggettId, filter?.Indirizzo, filter?.Fornitura, filter?.Stato, filter?.Anno);
                 _indirizzi = pratiche.Select(x => x.Indirizzo).ToList();
-                Pratiche.ReplaceRange(pratiche.Where(x => (filter?.Fornitura == null || x.IdTipoFornitura.ToString() == filter.Fornitura)
-                    && (filter?.Indirizzo == null || x.Indirizzo == filter.Indirizzo)));
+                Pratiche.ReplaceRange(pratiche.Where(x => filter == null || filter.Accetta(x.IdTipoFornitura, x.Indirizzo)));
                 HasNotPratiche = !Pratiche.Any();
             }
             catch (Exception exception)
