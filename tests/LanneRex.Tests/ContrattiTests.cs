@@ -88,7 +88,7 @@ namespace LanneRex.Tests
             Tocca("image filtri");
             Tocca("APPLICA");
             Assert.Contains("popup FiltriContrattiPopupPage", Phone.Screen);
-            ScegliOpzione("FORNITURA", 3); // Gas
+            ScegliOpzione("FORNITURA", 2); // Gas
             Tocca("APPLICA");
             AttendiChiusuraPopup();
             Assert.Equal(new[] { "GAS · Via Garibaldi 5" }, Voci());

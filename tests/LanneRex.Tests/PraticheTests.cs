@@ -38,7 +38,7 @@ namespace LanneRex.Tests
 
             Tocca("filtri");
             Phone.Do($"tap {Phone.RenderTargets().Targets.Last(t => t.Text.Contains("freccia_giu")).Number}");
-            Phone.Do("pick 1 3"); // Gas
+            Phone.Do("pick 1 2"); // Gas
             Tocca("APPLICA");
             VediTicket("TK-2026-000002");
 
