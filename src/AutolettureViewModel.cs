@@ -29,8 +29,8 @@ namespace LanneRex
         {
             base.OnAppearing(sender, e);
 
-            // Runs on every appearance, and AddRange appends, so returning to the page adds the
-            // same readings again.
+            // Runs on every appearance; ReplaceRange swaps the list, so returning to the page
+            // shows each reading once.
             await LoadData();
         }
 
@@ -40,7 +40,7 @@ namespace LanneRex
             try
             {
                 var autoletture = await Services.GetAutolettureAsync(DataManager.UserProfile.IdUtente, Contratto.CodiceContratto);
-                Autoletture.AddRange(autoletture, NotifyCollectionChangedAction.Add);
+                Autoletture.ReplaceRange(autoletture);
             }
             catch (Exception ex)
             {

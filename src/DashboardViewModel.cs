@@ -224,6 +224,7 @@ namespace LanneRex
                     UltimaBolletta = source.FirstOrDefault<Bolletta>();
                     if (source2.Any<SuperContratto>())
                     {
+                        HasNotContratti = false;
                         SuperContratto superContratto = source2.First<SuperContratto>();
                         SuperContratto superContratto2 = await Services.GetContrattoAsync(this.Settings.LastUtenzaSelectedSuggettId, superContratto.IdContratto);
                         // CodiceContratto is built for display: one detail gives its id, for
@@ -261,8 +262,10 @@ namespace LanneRex
                     }
                     else
                     {
-                        // HasNotContratti is only ever set to true here; a later load that finds
-                        // contracts does not reset it.
+                        // The previous subject's contract and gas flag are cleared, so they do not
+                        // show for a subject with none.
+                        UltimoContratto = null;
+                        HasContrattiGas = false;
                         HasNotContratti = true;
                     }
                 }
@@ -294,9 +297,16 @@ namespace LanneRex
                 return;
             }
             // Single requires exactly one gas detail on the contract; none or several throws, and
-            // because the command handler is async the exception goes unhandled.
-            Contratto item = (await Services.GetContrattoAsync(Settings.LastUtenzaSelectedSuggettId, contratto.IdContratto)).ListaDettaglioContratto.Single((Contratto x) => x.IsGas);
-            await NavigationExtensions.OpenPageSingleClickAsync(Navigation, new EseguiAutoletturaPage(item), "GoToSendAutolettura");
+            // like a failed fetch it is reported here, since the command handler is async.
+            try
+            {
+                Contratto item = (await Services.GetContrattoAsync(Settings.LastUtenzaSelectedSuggettId, contratto.IdContratto)).ListaDettaglioContratto.Single((Contratto x) => x.IsGas);
+                await NavigationExtensions.OpenPageSingleClickAsync(Navigation, new EseguiAutoletturaPage(item), "GoToSendAutolettura");
+            }
+            catch (Exception e)
+            {
+                await App.ReportException(e, "Si è verificato un errore, controllare la connessione e riprovare", true);
+            }
         }
     }
 }

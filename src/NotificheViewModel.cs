@@ -52,13 +52,20 @@ namespace LanneRex
                     await OpenDetail((Notifica)item);
             }));
 
-            // Runs without waiting, so the badge can fill before the first LoadData; errors here
-            // are not caught.
+            // Runs without waiting, so the badge can fill before the first LoadData; an error here
+            // is logged without an alert, since LoadData reports its own.
             MainThread.BeginInvokeOnMainThread(async () =>
             {
-                var count = (await Services.GetNotificheAsync(DataManager.UserProfile.IdUtente)).Count(x => !x.IsRead);
-                // An empty string hides the badge instead of showing "0".
-                UnreadNotificationsCount = count > 0 ? count.ToString() : string.Empty;
+                try
+                {
+                    var count = (await Services.GetNotificheAsync(DataManager.UserProfile.IdUtente)).Count(x => !x.IsRead);
+                    // An empty string hides the badge instead of showing "0".
+                    UnreadNotificationsCount = count > 0 ? count.ToString() : string.Empty;
+                }
+                catch (Exception ex)
+                {
+                    await App.ReportException(ex, "Si è verificato un errore, controllare la connessione e riprovare", false);
+                }
             });
         }
 

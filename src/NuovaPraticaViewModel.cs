@@ -483,7 +483,6 @@ namespace LanneRex
                 return;
             }
 
-            // Iban itself is not checked here, so it can be sent empty.
             if (string.IsNullOrEmpty(Intestatario))
             {
                 await App.DisplayAlert("Specificare l'intestatario del conto");
@@ -493,6 +492,12 @@ namespace LanneRex
             if (string.IsNullOrEmpty(Cfpiva))
             {
                 await App.DisplayAlert("Specificare il codice fiscale o la partita iva");
+                return;
+            }
+
+            if (string.IsNullOrEmpty(Iban))
+            {
+                await App.DisplayAlert("Specificare l'IBAN");
                 return;
             }
 

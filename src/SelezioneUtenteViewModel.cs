@@ -49,6 +49,10 @@ namespace LanneRex
 
             try
             {
+                // Load the new profile before the highlight and the saved id change, so a failed
+                // fetch leaves both on the current account.
+                DataManager.UserProfile = await Services.GetProfiloAsync(SelectedUser.Id);
+
                 // Clear every highlight first so only one account is ever shown as selected.
                 foreach (var user in Utenti)
                 {
@@ -58,10 +62,6 @@ namespace LanneRex
                 // Assumes SelectedUser was bound before the command fired; if it is null, the
                 // exception is caught and reported.
                 SelectedUser.IsSelected = true;
-
-                // Load the new profile before saving the id, so a failed fetch leaves the stored
-                // selection unchanged.
-                DataManager.UserProfile = await Services.GetProfiloAsync(SelectedUser.Id);
 
                 this.Settings.LastUtenzaSelectedSuggettId = SelectedUser.Id;
 

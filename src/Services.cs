@@ -36,9 +36,7 @@ namespace LanneRex
             {
                 _httpClient.DefaultRequestHeaders.Accept.Clear();
                 _httpClient.DefaultRequestHeaders.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue(mimeType));
-                // Clear() on the default headers also drops the Accept value added just above, so
-                // requests go out without an Accept header and mimeType has no effect.
-                _httpClient.DefaultRequestHeaders.Clear();
+                _httpClient.DefaultRequestHeaders.Remove("token");
                 _httpClient.DefaultRequestHeaders.Add("token", token);
             }
             return _httpClient;
@@ -170,8 +168,8 @@ namespace LanneRex
         }
 
         /// <summary>
-        /// The requested power is sent as a string produced by double.ToString(), which follows the
-        /// current culture. For example, 3.5 becomes "3,5" under an Italian locale.
+        /// The requested power is sent as a string with a dot as decimal separator, whatever the
+        /// device's culture. For example, 3.5 becomes "3.5".
         /// </summary>
         public static async Task SendVariaPotenzaAsync(long idUtente, string codiceContratto, double potenzaRichiesta, string fase,
                                             string telefono, string cellulare, string email,
@@ -182,7 +180,7 @@ namespace LanneRex
             {
                 IdUtente = idUtente,
                 CodiceContratto = codiceContratto,
-                PotenzaRichiesta = potenzaRichiesta.ToString(),
+                PotenzaRichiesta = potenzaRichiesta.ToString(System.Globalization.CultureInfo.InvariantCulture),
                 Fase = fase,
                 Telefono = telefono,
                 Cellulare = cellulare,

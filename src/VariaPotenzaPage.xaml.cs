@@ -26,8 +26,10 @@ namespace LanneRex
 
         private void FasiPicker_SelectedIndexChanged(object sender, EventArgs e)
         {
-            // SelectedIndex is -1 when nothing is chosen, which would make this indexer throw; the
-            // view model receives the picked object itself, not its index.
+            // SelectedIndex is -1 when nothing is chosen, which the indexer cannot take; the view
+            // model receives the picked object itself, not its index.
+            if (FasiPicker.SelectedIndex < 0)
+                return;
             _viewModel.SelectedFase = (GenericPickerObject)FasiPicker.ItemsSource[FasiPicker.SelectedIndex];
         }
 

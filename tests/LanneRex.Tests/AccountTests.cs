@@ -41,6 +41,14 @@ namespace LanneRex.Tests
             Phone.Do("back");
             Phone.Do("back");
             Vedi("Notifiche 1");
+
+            // The badge's request fails while the tabs are built: the app goes on without crashing.
+            lock (Store.Sync)
+                Store.Profiles.Single(p => p.IdUtente == 5).Notifiche = null;
+            Riavvia();
+            Vedi("Ultima bolletta");
+            Phone.Settled(TimeSpan.FromMilliseconds(300), TimeSpan.FromSeconds(15));
+            Assert.Empty(Phone.Errors);
         }
 
         [Fact]
@@ -54,17 +62,28 @@ namespace LanneRex.Tests
             Assert.Contains("01/03/2018", Phone.Screen);
             Assert.Contains("CODICE CLIENTE\n5\n", Phone.Screen);
 
+            // A customer with no contracts: the previous one's contract and self-readings go.
+            lock (Store.Sync)
+                Store.Profiles.Single(p => p.IdUtente == 6).Contratti.Clear();
             Tocca("CAMBIA CLIENTE");
             Scegli("Rossi Costruzioni");
             Vedi("FT2026/000331");
             Assert.Contains("Home (DashboardPage)", Phone.Screen);
             Assert.DoesNotContain("FT2026/000311", Phone.Screen);
+            Vedi("Nessun contratto");
+            Assert.DoesNotContain("Contratto 201/LUCE 202/GAS", Phone.Screen);
+            Assert.DoesNotContain("ESEGUI AUTOLETTURA", Phone.Screen);
 
             Tocca("Rossi Costruzioni S.r.l."); // the header
             Vedi("CODICE FISCALE");
             Assert.Contains("01234567890", Phone.Screen);
             Assert.Contains("15/06/2020", Phone.Screen);
             Assert.Contains("CODICE CLIENTE\n6\n", Phone.Screen);
+
+            Tocca("CAMBIA CLIENTE");
+            Scegli("Mario Rossi");
+            Vedi("Contratto 201/LUCE 202/GAS");
+            Assert.DoesNotContain("Nessun contratto", Phone.Screen);
         }
 
         [Fact]

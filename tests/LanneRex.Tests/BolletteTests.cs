@@ -50,6 +50,15 @@ namespace LanneRex.Tests
             ToccaIl(2, "ESEGUI AUTOLETTURA");
             Vedi("PDR 00887766554433");
             Assert.Contains("Via Garibaldi 5, 00153 Roma", Phone.Screen);
+
+            // With the connection gone, the tap reports the error instead of crashing the app.
+            Phone.Do("back");
+            Vedi("ESEGUI AUTOLETTURA");
+            Phone.Settled(TimeSpan.FromMilliseconds(300), TimeSpan.FromSeconds(15));
+            Server.StopAsync().GetAwaiter().GetResult();
+            ToccaIl(2, "ESEGUI AUTOLETTURA");
+            Avviso("Si è verificato un errore, controllare la connessione e riprovare");
+            Assert.Empty(Phone.Errors);
         }
 
         [Fact]

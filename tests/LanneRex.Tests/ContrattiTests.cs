@@ -132,10 +132,14 @@ namespace LanneRex.Tests
             var prima = Pratiche().Count;
             Tocca("ATTIVA SEPA");
             Vedi("Attivazione SEPA");
-            Compila("IBAN", "IT02L1234512345123456789012");
-            Compila("ISTITUTO DI CREDITO", "");
+            Compila("IBAN", "");
             Phone.Do($"toggle {Phone.Find("IL SOTTOSCRITTO AUTORIZZA")}");
             Phone.Do($"toggle {Phone.Find("Consento l")}");
+            Tocca("INVIA RICHIESTA");
+            Avviso("Specificare l'IBAN");
+
+            Compila("IBAN", "IT02L1234512345123456789012");
+            Compila("ISTITUTO DI CREDITO", "");
             Tocca("INVIA RICHIESTA");
             Avviso("Specificare l'Istituto di credito");
 
