@@ -148,7 +148,7 @@ namespace LanneRex
         /// This sends a PUT with an empty body to the base URL plus relativeUrl plus id. The id is
         /// appended without encoding, so relativeUrl must end with "/".
         /// </summary>
-        static async Task GenericPuttanedelleMammeVostreAsync(string relativeUrl, string id)
+        static async Task GenericPutAsync(string relativeUrl, string id)
         {
             HttpClient httpClient = GetHttpClient();
             var response = await httpClient
@@ -208,7 +208,7 @@ namespace LanneRex
 
         public static async Task SendPaymentRequestAsync(string id)
         {
-            await GenericPuttanedelleMammeVostreAsync("/clicpay/services/v1/payment/send/", id);
+            await GenericPutAsync("/clicpay/services/v1/payment/send/", id);
         }
     }
 }

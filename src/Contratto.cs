@@ -139,8 +139,8 @@ namespace LanneRex
 					OnPropertyChanged(nameof(IsLuceOGas));
                     OnPropertyChanged(nameof(IsGas));
                     OnPropertyChanged(nameof(CanSendAutolettura));
-					OnPropertyChanged(nameof(IsMonnezza));
-					OnPropertyChanged(nameof(IsNotMonnezza));
+					OnPropertyChanged(nameof(IsRifiuti));
+					OnPropertyChanged(nameof(IsNotRifiuti));
 					OnPropertyChanged(nameof(IsLuceEGas));
 					OnPropertyChanged(nameof(IdTipoFornitura));
 				}
@@ -612,18 +612,18 @@ namespace LanneRex
                 return (IdTipoFornitura == 3);
             }
         }
-        public bool IsMonnezza
+        public bool IsRifiuti
         {
             get
             {
                 return (IdTipoFornitura == 1);
             }
         }
-        public bool IsNotMonnezza
+        public bool IsNotRifiuti
         {
             get
             {
-                return (!IsMonnezza);
+                return (!IsRifiuti);
             }
         }
         public bool IsLuceOGas

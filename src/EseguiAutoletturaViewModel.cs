@@ -92,7 +92,7 @@ namespace LanneRex
             try
             {
                 // When the contract has no code, one is built from its start year and id instead.
-                await Services.SendAutoletturaAsync(DataManager.UserProfile.IdUtente, Contratto.CodiceContratto ?? GetCodicePorcoddioContratto(), autolettura, convertitore);
+                await Services.SendAutoletturaAsync(DataManager.UserProfile.IdUtente, Contratto.CodiceContratto ?? GetCodiceContratto(), autolettura, convertitore);
                 // The success alert and the return to the previous page wait 10 seconds after the
                 // send, with IsBusy still set.
                 await Task.Delay(10000);
@@ -114,7 +114,7 @@ namespace LanneRex
         /// <summary>
         /// Example: a contract starting in 2021 with IdContratto 57 gives "2021/57".
         /// </summary>
-        string GetCodicePorcoddioContratto()
+        string GetCodiceContratto()
         {
             return $"{Contratto.DataInizio.Year}/{Contratto.IdContratto}";
         }

@@ -47,16 +47,16 @@ namespace LanneRex
         /// name is given, the camel-cased JSON is wrapped in an object under that name, for example
         /// {"DatiDisdetta":{"idUtente":5,...}}.
         /// </summary>
-        static async Task GenericPostAsync<K>(string methodName, K request, string optionalPorcoDioContainerName = null, string token = null) where K : class
+        static async Task GenericPostAsync<K>(string methodName, K request, string optionalContainerName = null, string token = null) where K : class
         {
             var httpClient = GetHttpClient(token, "application/json");
             var jsonSettings = new JsonSerializerSettings { ContractResolver = new CamelCasePropertyNamesContractResolver() };
             var requestJson = request == null ? null : JsonConvert.SerializeObject(request, jsonSettings);
-            if (requestJson != null && optionalPorcoDioContainerName != null)
+            if (requestJson != null && optionalContainerName != null)
             {
                 // The container name keeps its casing, unlike the camel-cased properties inside
                 // it, so "Credentials" is sent as "Credentials".
-                requestJson = "{\"" + optionalPorcoDioContainerName + "\":" + requestJson + "}";
+                requestJson = "{\"" + optionalContainerName + "\":" + requestJson + "}";
             }
             var content = requestJson == null ? null : new StringContent(requestJson, Encoding.UTF8, "application/json");
             var response = await httpClient.PostAsync(WSBaseUrl + methodName, content).ConfigureAwait(false);
@@ -76,14 +76,14 @@ namespace LanneRex
         /// deserialized into T with camel-case property matching. An empty or "null" body yields
         /// default(T).
         /// </summary>
-        static async Task<T> GenericPostAsync<T, K>(string methodName, K request, string optionalPorcoDioContainerName = null, string token = null) where K : class
+        static async Task<T> GenericPostAsync<T, K>(string methodName, K request, string optionalContainerName = null, string token = null) where K : class
         {
             var httpClient = GetHttpClient(token, "application/json");
             var jsonSettings = new JsonSerializerSettings { ContractResolver = new CamelCasePropertyNamesContractResolver() };
             var requestJson = request == null ? null : JsonConvert.SerializeObject(request, jsonSettings);
-            if (requestJson != null && optionalPorcoDioContainerName != null)
+            if (requestJson != null && optionalContainerName != null)
             {
-                requestJson = "{\"" + optionalPorcoDioContainerName + "\":" + requestJson + "}";
+                requestJson = "{\"" + optionalContainerName + "\":" + requestJson + "}";
             }
             var content = requestJson == null ? null : new StringContent(requestJson, Encoding.UTF8, "application/json");
             var response = await httpClient.PostAsync(WSBaseUrl + methodName, content).ConfigureAwait(false);
@@ -135,7 +135,7 @@ namespace LanneRex
             var response = await GenericPostAsync<LoginResponse, LoginRequest>(
                 "login",
                 new LoginRequest { Username = username.ToLowerInvariant(), Password = password },
-                optionalPorcoDioContainerName: "Credentials");
+                optionalContainerName: "Credentials");
 
             // A null response, for example from an empty body, throws NullReferenceException here
             // instead of LoginException.
@@ -411,7 +411,7 @@ namespace LanneRex
         {
             // The notice list arrives wrapped in an object, and only its ListaNotifiche property
             // is returned, which may itself be null.
-            var response = await GenericGetAsync<MannaggiaCristo>($"getListaNotifiche?idUtente={idUtente}", ApiToken);
+            var response = await GenericGetAsync<ListaNotificheResponse>($"getListaNotifiche?idUtente={idUtente}", ApiToken);
             if (response != null)
             {
                 return response.ListaNotifiche;

@@ -5,7 +5,7 @@ namespace LanneRex
     /// <summary>
     /// Wrapper holding the notification list, initialised empty.
     /// </summary>
-    public class MannaggiaCristo
+    public class ListaNotificheResponse
     {
         public IList<Notifica> ListaNotifiche { get; set; } = new List<Notifica>();
     }
