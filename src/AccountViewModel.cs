@@ -26,7 +26,7 @@ namespace LanneRex
         public AccountViewModel(Page page)
             : base(page)
         {
-            AddCommand(nameof(GoToChangeCustomerCommand), new Command(async () => await SelecteUser()));
+            AddCommand(nameof(GoToChangeCustomerCommand), new Command(async () => await SelectUser()));
             AddCommand(nameof(MyProfileCommand), new Command(async () => await Navigation.OpenPageSingleClickAsync(new ProfiloUtentePage())));
             AddCommand(nameof(AddProfileCommand), new Command(async () => await Navigation.OpenPageSingleClickAsync(new NuovoProfiloPage())));
             // The task returned by LogoutAsync is discarded, so any exception from it is not
@@ -34,7 +34,7 @@ namespace LanneRex
             AddCommand(nameof(LogoutCommand), new Command(() => App.LogoutAsync()));
         }
 
-        async Task SelecteUser()
+        async Task SelectUser()
         {
             var page = new SelezioneUtentePage();
             // The handler runs on every close. It raises change notifications for the profile

@@ -363,7 +363,7 @@ namespace LanneRex
                 var fronte = Convert.ToBase64String(_fronteImage);
                 var retro = Convert.ToBase64String(_retroImage);
 
-                await Services.SendCambioResidenzaASync(DataManager.UserProfile.IdUtente, Contratto.CodiceContratto, Comune, Indirizzo, Civico, Telefono, Cellulare, Email, OttoDodici, DodiciQuattordici, QuattordiciDiciotto, fronte, retro);
+                await Services.SendCambioResidenzaAsync(DataManager.UserProfile.IdUtente, Contratto.CodiceContratto, Comune, Indirizzo, Civico, Telefono, Cellulare, Email, OttoDodici, DodiciQuattordici, QuattordiciDiciotto, fronte, retro);
 
                 await App.DisplayAlert("Richiesta di modifica residenza inviata con successo", "", "OK");
                 // The app leaves the page only on success. On error the entered data stays for a

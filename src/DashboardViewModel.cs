@@ -219,30 +219,30 @@ namespace LanneRex
                 {
                     // Both lists are filtered by the last selected utility subject, not by the
                     // logged-in user's id.
-                    IList<Bolletta> source = await Services.GetBolletteAsync(this.Settings.LastUtenzaSelectedSuggettId, null, null, null, null);
-                    IList<SuperContratto> source2 = await Services.GetContrattiAsync(this.Settings.LastUtenzaSelectedSuggettId, null, null, null, null);
-                    UltimaBolletta = source.FirstOrDefault<Bolletta>();
-                    if (source2.Any<SuperContratto>())
+                    IList<Bolletta> bollette = await Services.GetBolletteAsync(this.Settings.LastUtenzaSelectedSuggettId, null, null, null, null);
+                    IList<SuperContratto> contratti = await Services.GetContrattiAsync(this.Settings.LastUtenzaSelectedSuggettId, null, null, null, null);
+                    UltimaBolletta = bollette.FirstOrDefault<Bolletta>();
+                    if (contratti.Any<SuperContratto>())
                     {
                         HasNotContratti = false;
-                        SuperContratto superContratto = source2.First<SuperContratto>();
-                        SuperContratto superContratto2 = await Services.GetContrattoAsync(this.Settings.LastUtenzaSelectedSuggettId, superContratto.IdContratto);
+                        SuperContratto primoContratto = contratti.First<SuperContratto>();
+                        SuperContratto ultimoContratto = await Services.GetContrattoAsync(this.Settings.LastUtenzaSelectedSuggettId, primoContratto.IdContratto);
                         // CodiceContratto is built for display: one detail gives its id, for
                         // example "123"; several give "id/type" pairs joined by spaces, for
                         // example "123/Luce 124/Gas".
-                        if (superContratto2.ListaDettaglioContratto.Count == 1)
+                        if (ultimoContratto.ListaDettaglioContratto.Count == 1)
                         {
-                            superContratto2.CodiceContratto = superContratto2.ListaDettaglioContratto.Single<Contratto>().IdContratto.ToString();
+                            ultimoContratto.CodiceContratto = ultimoContratto.ListaDettaglioContratto.Single<Contratto>().IdContratto.ToString();
                         }
                         else
                         {
-                            superContratto2.CodiceContratto = string.Join(" ", from x in superContratto2.ListaDettaglioContratto
+                            ultimoContratto.CodiceContratto = string.Join(" ", from x in ultimoContratto.ListaDettaglioContratto
                                                                                select string.Format("{0}/{1}", x.IdContratto, x.DescrizioneTipoFornitura));
                         }
-                        UltimoContratto = superContratto2;
+                        UltimoContratto = ultimoContratto;
                         // Counts only gas or combined contracts whose state is not 911, 912 or
                         // 660.
-                        HasContrattiGas = source2.Any<SuperContratto>(delegate (SuperContratto x)
+                        HasContrattiGas = contratti.Any<SuperContratto>(delegate (SuperContratto x)
                         {
                             if (x.IsGas || x.IsLuceEGas)
                             {
@@ -255,7 +255,7 @@ namespace LanneRex
                         // their previous values.
                         if (HasContrattiGas)
                         {
-                            Autoletture.ReplaceRange(source2.Where((SuperContratto x) => x.IsPeriodoAutolettura));
+                            Autoletture.ReplaceRange(contratti.Where((SuperContratto x) => x.IsPeriodoAutolettura));
                             HasAutoletture = Autoletture.Any<SuperContratto>();
                             return;
                         }
@@ -300,8 +300,8 @@ namespace LanneRex
             // like a failed fetch it is reported here, since the command handler is async.
             try
             {
-                Contratto item = (await Services.GetContrattoAsync(Settings.LastUtenzaSelectedSuggettId, contratto.IdContratto)).ListaDettaglioContratto.Single((Contratto x) => x.IsGas);
-                await NavigationExtensions.OpenPageSingleClickAsync(Navigation, new EseguiAutoletturaPage(item), "GoToSendAutolettura");
+                Contratto contrattoGas = (await Services.GetContrattoAsync(Settings.LastUtenzaSelectedSuggettId, contratto.IdContratto)).ListaDettaglioContratto.Single((Contratto x) => x.IsGas);
+                await NavigationExtensions.OpenPageSingleClickAsync(Navigation, new EseguiAutoletturaPage(contrattoGas), "GoToSendAutolettura");
             }
             catch (Exception e)
             {

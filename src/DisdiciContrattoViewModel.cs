@@ -384,16 +384,16 @@ namespace LanneRex
             {
                 // A null path means no camera or a cancelled capture; the earlier photo, if any,
                 // stays in place.
-                string text = await TakePhoto();
-                if (text == null)
+                string filepath = await TakePhoto();
+                if (filepath == null)
                 {
                     return;
                 }
                 // Bytes are read before the preview is set, so a failed read leaves both the bytes
                 // and the preview unchanged.
-                byte[] fronteImage = await System.IO.File.ReadAllBytesAsync(text, default(System.Threading.CancellationToken));
+                byte[] fronteImage = await System.IO.File.ReadAllBytesAsync(filepath, default(System.Threading.CancellationToken));
                 _fronteImage = fronteImage;
-                FronteImage = ImageSource.FromFile(text);
+                FronteImage = ImageSource.FromFile(filepath);
             }
             catch (Plugin.Media.Abstractions.MediaPermissionException e)
             {
@@ -406,9 +406,9 @@ namespace LanneRex
                     }
                 });
             }
-            catch (Exception e2)
+            catch (Exception e)
             {
-                await App.ReportException(e2, "Si è verificato un errore, controllare la connessione e riprovare", true);
+                await App.ReportException(e, "Si è verificato un errore, controllare la connessione e riprovare", true);
             }
             finally
             {
@@ -425,14 +425,14 @@ namespace LanneRex
             IsBusy = true;
             try
             {
-                string text = await TakePhoto();
-                if (text == null)
+                string filepath = await TakePhoto();
+                if (filepath == null)
                 {
                     return;
                 }
-                byte[] retroImage = await System.IO.File.ReadAllBytesAsync(text, default(System.Threading.CancellationToken));
+                byte[] retroImage = await System.IO.File.ReadAllBytesAsync(filepath, default(System.Threading.CancellationToken));
                 _retroImage = retroImage;
-                RetroImage = ImageSource.FromFile(text);
+                RetroImage = ImageSource.FromFile(filepath);
             }
             catch (Plugin.Media.Abstractions.MediaPermissionException e)
             {
@@ -445,9 +445,9 @@ namespace LanneRex
                     }
                 });
             }
-            catch (Exception e2)
+            catch (Exception e)
             {
-                await App.ReportException(e2, "Si è verificato un errore, controllare la connessione e riprovare", true);
+                await App.ReportException(e, "Si è verificato un errore, controllare la connessione e riprovare", true);
             }
             finally
             {
@@ -468,7 +468,7 @@ namespace LanneRex
             }
             // Medium size with 50% quality keeps each photo small, since the file travels
             // Base64-encoded in the request body.
-            var obj = await Plugin.Media.CrossMedia.Current.TakePhotoAsync(
+            var mediaFile = await Plugin.Media.CrossMedia.Current.TakePhotoAsync(
                                 new Plugin.Media.Abstractions.StoreCameraMediaOptions
                                 {
                                     Directory = "Lumio",
@@ -478,7 +478,7 @@ namespace LanneRex
                                     SaveMetaData = true
                                 }
                     , default(System.Threading.CancellationToken));
-            return obj?.Path;
+            return mediaFile?.Path;
         }
 
         private async Task Save()
@@ -542,7 +542,7 @@ namespace LanneRex
                 string fronteBase = Convert.ToBase64String(this._fronteImage);
                 string retroBase = Convert.ToBase64String(this._retroImage);
                 // Sends CodiceContratto of the detail contract, not its IdContratto.
-                await Services.SendDisdettaContrattoASync(DataManager.UserProfile.IdUtente, this.Contratto.CodiceContratto, DataDisdetta, Nominativo, Comune, Localita, Indirizzo, Civico, Cap, Telefono, Cellulare, Email, OttoDodici, DodiciQuattordici, QuattordiciDiciotto, fronteBase, retroBase);
+                await Services.SendDisdettaContrattoAsync(DataManager.UserProfile.IdUtente, this.Contratto.CodiceContratto, DataDisdetta, Nominativo, Comune, Localita, Indirizzo, Civico, Cap, Telefono, Cellulare, Email, OttoDodici, DodiciQuattordici, QuattordiciDiciotto, fronteBase, retroBase);
                 await App.DisplayAlert("Disdetta inviata con successo", "", "OK", null);
                 // On success the whole stack is popped back to the root; on failure the form stays
                 // open with what was entered.

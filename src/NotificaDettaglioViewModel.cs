@@ -107,10 +107,10 @@ namespace LanneRex
                         if (Notifica.CodiceBolletta == null)
                             return;
 
-                        var bollValue = await Services.GetBollettaAsync(DataManager.UserProfile.IdUtente, Notifica.CodiceBolletta, Notifica.OcrBolletta);
+                        var bolletta = await Services.GetBollettaAsync(DataManager.UserProfile.IdUtente, Notifica.CodiceBolletta, Notifica.OcrBolletta);
                         // The name passed with the page keeps repeated taps from opening the same
                         // page twice.
-                        await Navigation.OpenPageSingleClickAsync(new BollettaDettaglioPage(bollValue), nameof(GoToDetail));
+                        await Navigation.OpenPageSingleClickAsync(new BollettaDettaglioPage(bolletta), nameof(GoToDetail));
                         break;
 
                     case 1:

@@ -370,7 +370,7 @@ namespace LanneRex
                 var base64Retro = Convert.ToBase64String(_retroImage);
                 // The ownership code is parsed back to an int. Codes are built from lookup keys,
                 // so a valid selection always parses.
-                await Services.SendAdesioneOffertaASync(DataManager.UserProfile.IdUtente, Contratto.IdContratto, _idOfferta, Contratto.IdTipoFornitura, base64Fronte, base64Retro, int.Parse(SelectedTitolarita.Code));
+                await Services.SendAdesioneOffertaAsync(DataManager.UserProfile.IdUtente, Contratto.IdContratto, _idOfferta, Contratto.IdTipoFornitura, base64Fronte, base64Retro, int.Parse(SelectedTitolarita.Code));
                 await App.DisplayAlert("Offerta attivata con successo", "", "OK");
                 // After a successful sign-up, return to the root and leave the offers list.
                 await Navigation.PopToRootAsync();

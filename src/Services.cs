@@ -209,7 +209,7 @@ namespace LanneRex
         /// Same layout as the power change. The three booleans map in order to Fascia1, Fascia2 and
         /// Fascia3.
         /// </summary>
-        public static async Task SendCambioResidenzaASync(long idUtente, string codiceContratto, string comune, string indirizzo, string civico,
+        public static async Task SendCambioResidenzaAsync(long idUtente, string codiceContratto, string comune, string indirizzo, string civico,
                                                string telefono, string cellulare, string email,
                                                bool ottoDodici, bool dodiciQuattordici, bool quattordiciDiciotto,
                                                string documentoIdentitaFronte, string documentoIdentitaRetro)
@@ -234,7 +234,7 @@ namespace LanneRex
             await GenericPostAsync("saveDichiarazioneResidenza", request, "DatiVariazioneResidenza", ApiToken);
         }
 
-        public static async Task SendDisdettaContrattoASync(long idUtente, string codiceContratto, DateTime dataDisdetta, string nominativo,
+        public static async Task SendDisdettaContrattoAsync(long idUtente, string codiceContratto, DateTime dataDisdetta, string nominativo,
                                                string comune, string localita, string indirizzo, string civico, string cap,
                                                string telefono, string cellulare, string email,
                                                bool ottoDodici, bool dodiciQuattordici, bool quattordiciDiciotto,
@@ -483,7 +483,7 @@ namespace LanneRex
             await GenericPostAsync("postSaveAutolettura", request, "AutoletturaData", ApiToken);
         }
 
-        public static async Task SendAdesioneOffertaASync(long idUtente, int idContratto, int idOfferta, int idTipoFornitura, string documentoIdentitaFronte,
+        public static async Task SendAdesioneOffertaAsync(long idUtente, int idContratto, int idOfferta, int idTipoFornitura, string documentoIdentitaFronte,
             string documentoIdentitaRetro, int idTipoTitolarita)
         {
             var request = new SendAdesioneOffertaRequest
