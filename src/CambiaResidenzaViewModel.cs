@@ -213,9 +213,8 @@ namespace LanneRex
                 if (filepath == null)
                     return;
 
-                var image = await File.ReadAllBytesAsync(filepath);
                 // Bytes and preview are set together, only after the file has been read.
-                _fronteImage = image;
+                _fronteImage = await File.ReadAllBytesAsync(filepath);
                 FronteImage = ImageSource.FromFile(filepath);
             }
             catch (MediaPermissionException exception)
@@ -250,8 +249,7 @@ namespace LanneRex
                 if (filepath == null)
                     return;
 
-                var image = await File.ReadAllBytesAsync(filepath);
-                _retroImage = image;
+                _retroImage = await File.ReadAllBytesAsync(filepath);
                 RetroImage = ImageSource.FromFile(filepath);
             }
             catch (MediaPermissionException exception)

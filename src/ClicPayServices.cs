@@ -122,7 +122,7 @@ namespace LanneRex
                 ContractResolver = new Newtonsoft.Json.Serialization.CamelCasePropertyNamesContractResolver()
             };
             // A null request posts no body at all, rather than the JSON text "null".
-            var jsonString = request == null ? (string)null : JsonConvert.SerializeObject(request, settings);
+            var jsonString = request == null ? null : JsonConvert.SerializeObject(request, settings);
             var stringContent = jsonString == null ? null : new StringContent(jsonString, System.Text.Encoding.UTF8, "application/json");
             var response = await httpClient
                 .PostAsync(WSBaseUrl + methodName, stringContent)

@@ -158,42 +158,42 @@ namespace LanneRex
             // Commands taking an object cast their parameter to Contratto, so the view must bind a
             // Contratto as CommandParameter; any other type throws InvalidCastException inside the
             // async handler.
-            AddCommand("EseguiAutoletturaCommand", new Command(new Action<object>(async delegate (object item)
+            AddCommand("EseguiAutoletturaCommand", new Command(async delegate (object item)
             {
                 await this.EseguiAutolettura((Contratto)item);
-            })));
-            AddCommand("AttivaSepaCommand", new Command(new Action(async delegate ()
+            }));
+            AddCommand("AttivaSepaCommand", new Command(async delegate ()
             {
                 await this.AttivaSepa();
-            })));
-            AddCommand("AttivaStopCartaCommand", new Command(new Action(async delegate ()
+            }));
+            AddCommand("AttivaStopCartaCommand", new Command(async delegate ()
             {
                 await this.AttivaStopCarta();
-            })));
-            AddCommand("RichiediDettaglioCommand", new Command(new Action(async delegate ()
+            }));
+            AddCommand("RichiediDettaglioCommand", new Command(async delegate ()
             {
                 await this.RichiediDettaglio();
-            })));
-            AddCommand("VisualizzaAutolettureCommand", new Command(new Action<object>(async delegate (object item)
+            }));
+            AddCommand("VisualizzaAutolettureCommand", new Command(async delegate (object item)
             {
                 await this.VisualizzaAutoletture((Contratto)item);
-            })));
-            AddCommand("RinnovaOffertaCommand", new Command(new Action<object>(async delegate (object item)
+            }));
+            AddCommand("RinnovaOffertaCommand", new Command(async delegate (object item)
             {
                 await this.RinnovaOfferta((Contratto)item);
-            })));
-            AddCommand("VariaPotenzaCommand", new Command(new Action<object>(async delegate (object item)
+            }));
+            AddCommand("VariaPotenzaCommand", new Command(async delegate (object item)
             {
                 await this.VariaPotenza((Contratto)item);
-            })));
-            AddCommand("DisdiciContrattoCommand", new Command(new Action<object>(async delegate (object item)
+            }));
+            AddCommand("DisdiciContrattoCommand", new Command(async delegate (object item)
             {
                 await this.DisdiciContratto((Contratto)item);
-            })));
-            AddCommand("CambiaResidenzaCommand", new Command(new Action<object>(async delegate (object item)
+            }));
+            AddCommand("CambiaResidenzaCommand", new Command(async delegate (object item)
             {
                 await this.CambiaResidenza((Contratto)item);
-            })));
+            }));
             // Busy starts true so the page shows as loading until the first LoadData finishes and
             // clears it in its finally block.
             IsBusy = true;

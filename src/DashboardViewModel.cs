@@ -173,24 +173,24 @@ namespace LanneRex
 
         public DashboardViewModel(Page page) : base(page)
         {
-            AddCommand("GoToUltimaBollettaCommand", new Command(new Action(async delegate ()
+            AddCommand("GoToUltimaBollettaCommand", new Command(async delegate ()
             {
-                // The name passed to OpenPageSingleClickAsync is the key for single-click
-                // handling, so each call site should keep a distinct one.
-                await NavigationExtensions.OpenPageSingleClickAsync(this.Navigation, new BollettaDettaglioPage(UltimaBolletta), ".ctor");
-            })));
-            AddCommand("GoToBolletteCommand", new Command(new Action(delegate ()
+                // OpenPageSingleClickAsync keys single-click handling on the calling member's name,
+                // here the constructor's.
+                await NavigationExtensions.OpenPageSingleClickAsync(this.Navigation, new BollettaDettaglioPage(UltimaBolletta));
+            }));
+            AddCommand("GoToBolletteCommand", new Command(delegate ()
             {
                 GoToBollette();
-            })));
-            AddCommand("GoToContrattiCommand", new Command(new Action(delegate ()
+            }));
+            AddCommand("GoToContrattiCommand", new Command(delegate ()
             {
                 GoToContratti();
-            })));
-            AddCommand("GoToSendAutoletturaCommand", new Command(new Action<object>(async delegate (object contratto)
+            }));
+            AddCommand("GoToSendAutoletturaCommand", new Command(async delegate (object contratto)
             {
                 await GoToSendAutolettura((SuperContratto)contratto);
-            })));
+            }));
         }
 
         /// <summary>

@@ -355,18 +355,18 @@ namespace LanneRex
         public DisdiciContrattoViewModel(Page page, Contratto contratto) : base(page)
         {
             this.Contratto = contratto;
-            AddCommand("ChooseFileFronteCommand", new Command(new Action(async delegate ()
+            AddCommand("ChooseFileFronteCommand", new Command(async delegate ()
             {
                 await this.ChooseFileFronte();
-            })));
-            AddCommand("ChooseFileRetroCommand", new Command(new Action(async delegate ()
+            }));
+            AddCommand("ChooseFileRetroCommand", new Command(async delegate ()
             {
                 await this.ChooseFileRetro();
-            })));
-            AddCommand("SaveCommand", new Command(new Action(async delegate ()
+            }));
+            AddCommand("SaveCommand", new Command(async delegate ()
             {
                 await this.Save();
-            })));
+            }));
             // Prefilled from the account; the user may edit it, and Save rejects it if it is left
             // blank.
             Email = DataManager.Account.Email;
@@ -391,8 +391,7 @@ namespace LanneRex
                 }
                 // Bytes are read before the preview is set, so a failed read leaves both the bytes
                 // and the preview unchanged.
-                byte[] fronteImage = await System.IO.File.ReadAllBytesAsync(filepath, default(System.Threading.CancellationToken));
-                _fronteImage = fronteImage;
+                _fronteImage = await System.IO.File.ReadAllBytesAsync(filepath);
                 FronteImage = ImageSource.FromFile(filepath);
             }
             catch (Plugin.Media.Abstractions.MediaPermissionException e)
@@ -430,8 +429,7 @@ namespace LanneRex
                 {
                     return;
                 }
-                byte[] retroImage = await System.IO.File.ReadAllBytesAsync(filepath, default(System.Threading.CancellationToken));
-                _retroImage = retroImage;
+                _retroImage = await System.IO.File.ReadAllBytesAsync(filepath);
                 RetroImage = ImageSource.FromFile(filepath);
             }
             catch (Plugin.Media.Abstractions.MediaPermissionException e)
@@ -476,8 +474,7 @@ namespace LanneRex
                                     PhotoSize = Plugin.Media.Abstractions.PhotoSize.Medium,
                                     CompressionQuality = 50,
                                     SaveMetaData = true
-                                }
-                    , default(System.Threading.CancellationToken));
+                                });
             return mediaFile?.Path;
         }
 

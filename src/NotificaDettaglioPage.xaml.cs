@@ -7,7 +7,7 @@ namespace LanneRex
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class NotificaDettaglioPage : ContentPage
     {
-        public new Action Reload;
+        public Action Reload;
         public NotificaDettaglioPage(Notifica notifica)
         {
             InitializeComponent();

@@ -207,8 +207,7 @@ namespace LanneRex
 
                 // Read the bytes before updating the preview so the preview never shows a photo
                 // that Save would not send.
-                var imgBytes = await File.ReadAllBytesAsync(file);
-                _fronteImage = imgBytes;
+                _fronteImage = await File.ReadAllBytesAsync(file);
                 FronteImage = ImageSource.FromFile(file);
             }
             catch (MediaPermissionException ex)
@@ -255,8 +254,7 @@ namespace LanneRex
                     return;
                 }
 
-                var imgBytes = await File.ReadAllBytesAsync(file);
-                _retroImage = imgBytes;
+                _retroImage = await File.ReadAllBytesAsync(file);
                 RetroImage = ImageSource.FromFile(file);
             }
             catch (MediaPermissionException ex)

@@ -10,10 +10,8 @@ namespace LanneRex
         {
             InitializeComponent();
 
-            var viewModel = new OfferteViewModel(this, contratto);
-
             // Item templates locate this view model by type for contract colour and icon.
-            BindingContext = viewModel;
+            BindingContext = new OfferteViewModel(this, contratto);
         }
     }
 }

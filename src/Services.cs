@@ -326,8 +326,7 @@ namespace LanneRex
             var response = await httpClient.PostAsync(WSBaseUrl + "addUtente", content).ConfigureAwait(false);
             if (response.IsSuccessStatusCode)
             {
-                var responseStream = await response.Content.ReadAsStringAsync();
-                return responseStream;
+                return await response.Content.ReadAsStringAsync();
             }
             else if (response.StatusCode == HttpStatusCode.Unauthorized && !string.IsNullOrEmpty(ApiToken))
             {
@@ -551,8 +550,7 @@ namespace LanneRex
             var response = await httpClient.GetAsync(WSBaseUrl + $"getPdf?id={fileId}").ConfigureAwait(false);
             if (response.IsSuccessStatusCode)
             {
-                var responseStream = await response.Content.ReadAsByteArrayAsync();
-                return responseStream;
+                return await response.Content.ReadAsByteArrayAsync();
             }
             else if (response.StatusCode == HttpStatusCode.Unauthorized)
             {
@@ -571,8 +569,7 @@ namespace LanneRex
             var response = await httpClient.GetAsync(WSBaseUrl + $"getPdfOfferte?id={fileId}").ConfigureAwait(false);
             if (response.IsSuccessStatusCode)
             {
-                var responseStream = await response.Content.ReadAsByteArrayAsync();
-                return responseStream;
+                return await response.Content.ReadAsByteArrayAsync();
             }
             else if (response.StatusCode == HttpStatusCode.Unauthorized)
             {

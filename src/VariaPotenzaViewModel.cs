@@ -276,8 +276,7 @@ namespace LanneRex
 
                 // Bytes are read before the preview is set, so a failed read leaves both the
                 // stored data and the preview unchanged.
-                var data = await File.ReadAllBytesAsync(file);
-                this._fronteImage = data;
+                this._fronteImage = await File.ReadAllBytesAsync(file);
                 FronteImage = ImageSource.FromFile(file);
             }
             catch (Plugin.Media.Abstractions.MediaPermissionException e)
@@ -321,8 +320,7 @@ namespace LanneRex
                     return;
                 }
 
-                var data = await File.ReadAllBytesAsync(file);
-                this._retroImage = data;
+                this._retroImage = await File.ReadAllBytesAsync(file);
                 RetroImage = ImageSource.FromFile(file);
             }
             catch (Plugin.Media.Abstractions.MediaPermissionException e)
