@@ -541,8 +541,7 @@ namespace LanneRex
         }
 
         /// <summary>
-        /// Returns the raw PDF bytes. Because GetHttpClient clears all default headers after adding
-        /// Accept, the octet-stream type is never actually sent.
+        /// Returns the raw PDF bytes, asked for as application/octet-stream.
         /// </summary>
         public static async Task<byte[]> GetPdfAsync(string fileId)
         {
