@@ -41,7 +41,7 @@ namespace LanneRex
                         return "comunicazione";
                     //PROMEMORIA
                     default:
-                    case 1:
+                    case TipologiaNotifica.Avviso:
                         return "notifica";
                 }
             }

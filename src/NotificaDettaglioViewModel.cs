@@ -101,8 +101,8 @@ namespace LanneRex
                 // does nothing.
                 switch (Notifica.IdOperazione)
                 {
-                    case 2:
-                    case 3:
+                    case TipoNotifica.EmissioneBolletta:
+                    case TipoNotifica.ScadenzaBolletta:
                         // An early return still runs finally, so IsBusy is cleared.
                         if (Notifica.CodiceBolletta == null)
                             return;
@@ -113,8 +113,8 @@ namespace LanneRex
                         await Navigation.OpenPageSingleClickAsync(new BollettaDettaglioPage(bolletta), nameof(GoToDetail));
                         break;
 
-                    case 1:
-                    case 4:
+                    case TipoNotifica.ScadenzaOfferta:
+                    case TipoNotifica.PromemoriaLettura:
                         if (Notifica.IdContratto == null)
                             return;
 
