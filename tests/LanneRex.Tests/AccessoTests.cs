@@ -4,7 +4,7 @@ using Xunit;
 
 namespace LanneRex.Tests
 {
-    /// <summary>Jobs 1–3: start, log in, portal links of the login screen.</summary>
+    /// <summary>Start, log in, portal links of the login screen.</summary>
     public class AccessoTests : AppTest
     {
         [Fact]

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace LanneRex.Tests
 {
-    /// <summary>Jobs 20–24: notifications, the account page, my profile, adding a customer profile, log out.</summary>
+    /// <summary>Notifications, the account page, my profile, adding a customer profile, log out.</summary>
     public class AccountTests : AppTest
     {
         bool Letta(int id)

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace LanneRex.Tests
 {
-    /// <summary>Jobs 1 and 3 (start, portal links) and the rules they and the bill jobs rest on.</summary>
+    /// <summary>Start, portal links and the rules they and the bill pages rest on.</summary>
     public class AvvioTests : AppTest
     {
         [Fact]

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace LanneRex.Tests
 {
-    /// <summary>Jobs 4–8: dashboard, bills and their filter, bill detail and PDFs, payment, instalments.</summary>
+    /// <summary>Dashboard, bills and their filter, bill detail and PDFs, payment, instalments.</summary>
     public class BolletteTests : AppTest
     {
         [Fact]

@@ -9,7 +9,7 @@ using Xunit;
 namespace LanneRex.Tests
 {
     /// <summary>
-    /// Jobs 9–17: the Contratti tab, its contract detail and the requests started from it (SEPA,
+    /// The Contratti tab, its contract detail and the requests started from it (SEPA,
     /// stop carta, self-reading and its history, offers, power change, cancellation, residence).
     /// </summary>
     public class ContrattiTests : AppTest

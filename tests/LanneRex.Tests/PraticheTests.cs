@@ -6,7 +6,7 @@ using Xunit;
 
 namespace LanneRex.Tests
 {
-    /// <summary>Jobs 18–19: the requests tab and a new information or complaint request.</summary>
+    /// <summary>The requests tab and a new information or complaint request.</summary>
     public class PraticheTests : AppTest
     {
         [Fact]
